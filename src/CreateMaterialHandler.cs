@@ -59,7 +59,7 @@ namespace CyreTo
                         // Matt".
                         material.MaterialClass = data.Path.Replace("/", " - ");
                         material.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER).Set("Valdalor");
-                        material.get_Parameter(BuiltInParameter.ALL_MODEL_MODEL).Set(data.Path);
+                        material.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION).Set(data.Path);
                         material.get_Parameter(BuiltInParameter.ALL_MODEL_URL).Set("https://www.valdalor.example/ae-en/decorative");
                     }
 

@@ -188,7 +188,7 @@ namespace CyreTo
         }
 
         /// <summary>
-        /// Returns null when the material has no diffuse bitmap or when its file is not listed in
+        /// Returns null when the material has no bump-map bitmap or when its file is not listed in
         /// the matching textures.json.
         /// </summary>
         Texture? ExtractTextureFromMaterial(Material material)
@@ -196,7 +196,7 @@ namespace CyreTo
             var appearanceAssetElement = Doc.GetElement(material.AppearanceAssetId) as AppearanceAssetElement;
 
             // Get the UnifiedBitmap asset connected to the material
-            if (appearanceAssetElement?.GetRenderingAsset()?.FindByName("generic_diffuse") is not AssetPropertyDoubleArray4d matDiffuse
+            if (appearanceAssetElement?.GetRenderingAsset()?.FindByName("generic_bump_map") is not AssetPropertyDoubleArray4d matDiffuse
                 || matDiffuse.GetSingleConnectedAsset()?.FindByName(UnifiedBitmap.UnifiedbitmapBitmap)
                 is not AssetPropertyString unifiedBitmapSchemaAsset
                 || string.IsNullOrEmpty(unifiedBitmapSchemaAsset.Value))
