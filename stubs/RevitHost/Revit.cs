@@ -19,6 +19,7 @@ namespace RevitHost
     {
         readonly UIControlledApplication controlledApplication = new();
         readonly List<IExternalApplication> addIns = new();
+        readonly List<(Element, int)> modelElements = new();
 
         public Revit()
         {
@@ -26,6 +27,7 @@ namespace RevitHost
             foreach (var (name, faces) in new[] { ("Wall", 6), ("Floor", 6), ("Column", 4) })
             {
                 var element = document.Add(new Element(name, faces));
+                modelElements.Add((element, faces));
                 Console.WriteLine($"Revit: model element {element.Id} {name}, faces {element.Id}:0 to {element.Id}:{faces - 1}");
             }
             document.Application.DocumentChanged += (sender, e) =>
@@ -68,14 +70,19 @@ namespace RevitHost
         /// <summary>The page of each open palette posts the message; then Revit goes idle.</summary>
         public void Post(string message)
         {
-            foreach (var webView in Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<WebView2>()).ToList())
-                webView.CoreWebView2.PostMessageFromPage(message);
+            var webViews = Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<WebView2>()).ToList();
+            if (webViews.Count == 0) Console.WriteLine("Revit: no palette is open");
+            foreach (var webView in webViews) webView.CoreWebView2.PostMessageFromPage(message);
             Idle();
         }
 
         public void Close()
         {
             foreach (var addIn in addIns) addIn.OnShutdown(controlledApplication);
+            foreach (var (element, faces) in modelElements)
+                for (int i = 0; i < faces; i++)
+                    if (element.GetGeometryObjectFromReference(new Reference(element.Id, i)) is Face face && Document.IsPainted(element.Id, face))
+                        Console.WriteLine($"Revit: face {element.Id}:{i} of the {element.Name} is painted with material {Document.GetPaintedMaterial(element.Id, face)}");
             Console.WriteLine("Revit: closed");
         }
 

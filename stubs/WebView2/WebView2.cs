@@ -77,6 +77,12 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            base.OnSizeChanged(e);
+            if (CoreWebView2 != null) Console.WriteLine($"page size: {Width}x{Height}");
+        }
+
         public void BeginInit() { }
 
         public void EndInit() { }

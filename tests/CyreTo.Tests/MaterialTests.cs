@@ -57,7 +57,7 @@ public class MaterialTests
         Assert.Equal(0.5, ((AssetPropertyDouble)asset.FindByName("generic_glossiness")).Value);
         Assert.Equal(2.5, ((AssetPropertyDouble)asset.FindByName("generic_bump_amount")).Value);
         var bitmap = ((AssetPropertyDoubleArray4d)asset.FindByName("generic_bump_map")).GetSingleConnectedAsset();
-        Assert.Equal(Path.Combine(Helpers.UserTexturesPath, "brick.png"), ((AssetPropertyString)bitmap.FindByName("unifiedbitmap_Bitmap")).Value);
+        Assert.Equal(Path.Combine(Palette.UserTextures, "brick.png"), ((AssetPropertyString)bitmap.FindByName("unifiedbitmap_Bitmap")).Value);
         Assert.Equal(10, ((AssetPropertyDistance)bitmap.FindByName("texture_RealWorldScaleX")).Value, 9);
         Assert.Equal(20, ((AssetPropertyDistance)bitmap.FindByName("texture_RealWorldScaleY")).Value, 9);
         Assert.Equal("Generic", palette.Revit.Document.Application.GetAssets(AssetType.Appearance).Single().Name);

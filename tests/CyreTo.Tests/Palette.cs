@@ -17,8 +17,11 @@ namespace CyreTo.Tests;
 /// </summary>
 public sealed class Palette : IDisposable
 {
-    // The user's folders are a fresh temporary one, set before the add-in reads it.
+    // The user's folders are a fresh temporary one, set before the add-in reads it; tests name the
+    // add-in's user folder by this path, since Mono may set Helpers' fields as soon as a method
+    // naming them is compiled.
     static readonly string userFolder = Path.Combine(Path.GetTempPath(), "cyreto-tests-" + Guid.NewGuid());
+    public static readonly string UserTextures = Path.Combine(userFolder, "Valdalor", "Revit", "User Textures");
 
     static Palette()
     {
