@@ -21,8 +21,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public IList<Asset> GetAssets(AssetType assetType) => appearanceAssets;
 
-        internal void RaiseDocumentChanged(Document document, string transactionName) =>
-            DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(document, transactionName));
+        internal void RaiseDocumentChanged(string transactionName) =>
+            DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(transactionName));
     }
 }
 
@@ -34,19 +34,8 @@ namespace Autodesk.Revit.Exceptions
 
 namespace Autodesk.Revit.DB.Events
 {
-    public class DocumentChangedEventArgs : EventArgs
+    public class DocumentChangedEventArgs(string transactionName) : EventArgs
     {
-        readonly Document document;
-        readonly string transactionName;
-
-        public DocumentChangedEventArgs(Document document, string transactionName)
-        {
-            this.document = document;
-            this.transactionName = transactionName;
-        }
-
-        public Document GetDocument() => document;
-
         public ICollection<string> GetTransactionNames() => [transactionName];
     }
 }
@@ -59,7 +48,7 @@ namespace Autodesk.Revit.DB.Structure
 
 namespace Autodesk.Revit.DB
 {
-    public enum BuiltInParameter { ALL_MODEL_MANUFACTURER, ALL_MODEL_MODEL, ALL_MODEL_DESCRIPTION, ALL_MODEL_URL }
+    public enum BuiltInParameter { ALL_MODEL_MANUFACTURER, ALL_MODEL_DESCRIPTION, ALL_MODEL_URL }
 
     public class ElementId
     {
@@ -153,7 +142,7 @@ namespace Autodesk.Revit.DB
 
         public void Start() { }
 
-        public void Commit() => document.Application.RaiseDocumentChanged(document, name);
+        public void Commit() => document.Application.RaiseDocumentChanged(name);
 
         public void Dispose() { }
     }

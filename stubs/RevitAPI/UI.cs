@@ -7,8 +7,8 @@ using Autodesk.Revit.DB;
 namespace Autodesk.Revit.Attributes
 {
     public enum RegenerationOption { Manual }
-    public enum TransactionMode { Manual, ReadOnly }
-    public enum JournalingMode { UsingCommandData, NoCommandData }
+    public enum TransactionMode { Manual }
+    public enum JournalingMode { NoCommandData }
 
     public class RegenerationAttribute(RegenerationOption option) : Attribute
     {
@@ -43,7 +43,7 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Element, Face }
+    public enum ObjectType { Face }
 
     public class Selection
     {
@@ -79,7 +79,7 @@ namespace Autodesk.Revit.UI.Selection
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Succeeded }
 
     public interface IExternalApplication
     {
