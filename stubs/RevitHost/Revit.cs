@@ -19,7 +19,7 @@ namespace RevitHost
     {
         readonly UIControlledApplication controlledApplication = new();
         readonly List<IExternalApplication> addIns = new();
-        readonly List<(Element, int)> modelElements = new();
+        readonly List<Element> modelElements = new();
 
         public Revit()
         {
@@ -27,7 +27,7 @@ namespace RevitHost
             foreach (var (name, faces) in new[] { ("Wall", 6), ("Floor", 6), ("Column", 4) })
             {
                 var element = document.Add(new Element(name, faces));
-                modelElements.Add((element, faces));
+                modelElements.Add(element);
                 Console.WriteLine($"Revit: model element {element.Id} {name}, faces {element.Id}:0 to {element.Id}:{faces - 1}");
             }
             document.Application.DocumentChanged += (sender, e) =>
@@ -79,9 +79,9 @@ namespace RevitHost
         public void Close()
         {
             foreach (var addIn in addIns) addIn.OnShutdown(controlledApplication);
-            foreach (var (element, faces) in modelElements)
-                for (int i = 0; i < faces; i++)
-                    if (element.GetGeometryObjectFromReference(new Reference(element.Id, i)) is Face face && Document.IsPainted(element.Id, face))
+            foreach (var element in modelElements)
+                for (int i = 0; element.GetGeometryObjectFromReference(new Reference(element.Id, i)) is Face face; i++)
+                    if (Document.IsPainted(element.Id, face))
                         Console.WriteLine($"Revit: face {element.Id}:{i} of the {element.Name} is painted with material {Document.GetPaintedMaterial(element.Id, face)}");
             Console.WriteLine("Revit: closed");
         }
