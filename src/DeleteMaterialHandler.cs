@@ -32,14 +32,14 @@ namespace CyreTo
                 doc.Delete(material.Id);
                 if (asset != null)
                 {
-                    // The asset is deleted inside an edit scope started on it, and both deletions
-                    // share one transaction.
+                    // The asset is deleted after its edit scope is committed, since the scope cannot
+                    // commit an asset that is gone; both deletions share one transaction.
                     using (AppearanceAssetEditScope assetScope = new AppearanceAssetEditScope(doc))
                     {
                         assetScope.Start(asset.Id);
-                        doc.Delete(asset.Id);
                         assetScope.Commit(true);
                     }
+                    doc.Delete(asset.Id);
                 }
 
                 trans.Commit();

@@ -126,13 +126,31 @@ namespace Autodesk.Revit.DB
 
         public ElementId GetPaintedMaterial(ElementId elementId, Face face) =>
             paintedFaces.TryGetValue(face, out var materialId) ? materialId : ElementId.InvalidElementId;
+
+        /// <summary>Returns what puts back the elements and painted faces the model holds now.</summary>
+        internal Action Keep()
+        {
+            var keptElements = elements.ToList();
+            var keptFaces = paintedFaces.ToList();
+            return () =>
+            {
+                elements.Clear();
+                foreach (var pair in keptElements) elements.Add(pair.Key, pair.Value);
+                paintedFaces.Clear();
+                foreach (var pair in keptFaces) paintedFaces.Add(pair.Key, pair.Value);
+            };
+        }
     }
 
-    /// <summary>Model changes are made at once; committing tells the application's DocumentChanged.</summary>
+    /// <summary>
+    /// Model changes are made at once; committing tells the application's DocumentChanged, and a
+    /// transaction disposed without Commit puts back the elements and painted faces it started with.
+    /// </summary>
     public class Transaction : IDisposable
     {
         readonly Document document;
         readonly string name;
+        Action rollBack;
 
         public Transaction(Document document, string name)
         {
@@ -140,11 +158,15 @@ namespace Autodesk.Revit.DB
             this.name = name;
         }
 
-        public void Start() { }
+        public void Start() => rollBack = document.Keep();
 
-        public void Commit() => document.Application.RaiseDocumentChanged(name);
+        public void Commit()
+        {
+            rollBack = null;
+            document.Application.RaiseDocumentChanged(name);
+        }
 
-        public void Dispose() { }
+        public void Dispose() => rollBack?.Invoke();
     }
 
     public class Element

@@ -101,7 +101,10 @@ namespace Autodesk.Revit.DB.Visual
         }
     }
 
-    /// <summary>Edits a copy of an appearance asset; Commit gives the copy to the element.</summary>
+    /// <summary>
+    /// Edits a copy of an appearance asset; Commit gives the copy to the element, and throws when
+    /// the element has left the model.
+    /// </summary>
     public class AppearanceAssetEditScope : IDisposable
     {
         readonly Document document;
@@ -119,7 +122,11 @@ namespace Autodesk.Revit.DB.Visual
             return editable = (Asset)element.GetRenderingAsset().Copy();
         }
 
-        public void Commit(bool updateRenderingAsset) => element.SetRenderingAsset(editable);
+        public void Commit(bool updateRenderingAsset)
+        {
+            if (document.GetElement(element.Id) != element) throw new InvalidOperationException("The edited appearance asset element is deleted.");
+            element.SetRenderingAsset(editable);
+        }
 
         public void Dispose() { }
     }
