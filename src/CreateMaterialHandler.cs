@@ -43,7 +43,11 @@ namespace CyreTo
                             .OfClass(typeof(Material))
                             .Where(m => m.Name.Contains(name))
                             .Count();
+                        string baseName = name;
                         if (dupeCount > 0) name += $" ({dupeCount + 1})";
+                        // A number still taken, as when "Blue" was deleted but "Blue (2)" is left,
+                        // moves on to the next free one.
+                        while (new FilteredElementCollector(doc).OfClass(typeof(Material)).Any(m => m.Name == name)) name = $"{baseName} ({++dupeCount + 1})";
                         // The asset is looked up by the final name, so a renamed duplicate gets
                         // its own asset rather than reusing the first one's.
                         AppearanceAssetElement assetElement = CreateOrGetAppearanceAsset(app.ActiveUIDocument.Document, name, data);
@@ -66,8 +70,10 @@ namespace CyreTo
                     trans.Commit();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // The transaction is rolled back, so nothing of the batch is made; the user is told.
+                TaskDialog.Show("Valdalor", $"The materials could not be created: {e.Message}");
             }
         }
 

@@ -148,6 +148,12 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; }
     }
 
+    /// <summary>A message box for the user; here its title and text are printed.</summary>
+    public static class TaskDialog
+    {
+        public static void Show(string title, string mainInstruction) => Console.WriteLine($"Revit: dialog {title}: {mainInstruction}");
+    }
+
     public class ExternalCommandData
     {
         public ExternalCommandData(UIApplication application)

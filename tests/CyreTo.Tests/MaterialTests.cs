@@ -74,6 +74,21 @@ public class MaterialTests
         var asset = Assets(palette).Single(a => a.Name == "Blue (3)").GetRenderingAsset();
         var bitmap = ((AssetPropertyDoubleArray4d)asset.FindByName("generic_bump_map")).GetSingleConnectedAsset();
         Assert.Equal(254, ((AssetPropertyDistance)bitmap.FindByName("texture_RealWorldScaleX")).Value);
+
+        palette.Revit.Post($$$"""{"deleteMaterial":{"materialId":"{{{Materials(palette).Single(m => m.Name == "Blue").Id}}}"}}""");
+        palette.Revit.Post(Create(Surface("Blue", "A")));
+        Assert.Equal(["Blue (2)", "Blue (3)", "Blue (4)"], Materials(palette).Select(m => m.Name).OrderBy(n => n));
+    }
+
+    [Fact]
+    public void FailedCreateMakesNothingAndTellsTheUser()
+    {
+        using var palette = new Palette();
+        palette.Revit.Document.Application.GetAssets(AssetType.Appearance).Clear();
+        palette.Revit.Post(Create(Surface("Red", "A")));
+
+        Assert.Empty(Materials(palette));
+        Assert.Contains("Revit: dialog Valdalor: The materials could not be created", palette.Output);
     }
 
     [Fact]

@@ -44,8 +44,11 @@ public sealed class Palette : IDisposable
 
     public Form1 Form => Application.OpenForms.OfType<Form1>().Single();
 
+    /// <summary>All that the host and the page's web view printed so far.</summary>
+    public string Output => output.ToString();
+
     /// <summary>The arguments of the page scripts of that name sent so far, oldest first.</summary>
-    public List<string> Sent(string eventName) => output.ToString().Split('\n')
+    public List<string> Sent(string eventName) => Output.Split('\n')
         .Where(line => line.StartsWith($"page <- ValdalorEvents.{eventName}("))
         .Select(line => line.Substring(line.IndexOf('(') + 1, line.LastIndexOf(')') - line.IndexOf('(') - 1))
         .ToList();
