@@ -46,7 +46,8 @@ public static class TextureHandler
 
             var textureData = new TextureEntry
             {
-                Metadata = metadata[textureName],
+                // A file that textures.json does not list gets empty metadata.
+                Metadata = metadata.TryGetValue(textureName, out var textureMetadata) ? textureMetadata : new TextureMetadata(),
                 Base64 = Convert.ToBase64String(File.ReadAllBytes(texturePath))
             };
 
@@ -76,7 +77,16 @@ public static class TextureHandler
             if (!TryResolveInDirectory(baseDirectory, textureName, out var targetPath)) continue;
 
             // Decode base64-encoded file data
-            byte[] bytes = Convert.FromBase64String(textureData.Base64);
+            // An entry that is not Base64 is skipped, so the metadata of the others is still written.
+            byte[] bytes;
+            try
+            {
+                bytes = Convert.FromBase64String(textureData.Base64);
+            }
+            catch (FormatException)
+            {
+                continue;
+            }
             File.WriteAllBytes(targetPath, bytes);
 
             // update textures.json conf file

@@ -48,9 +48,12 @@ public class PaletteJobTests
         try
         {
             File.WriteAllBytes(Path.Combine(standard, "oak.png"), [1, 2]);
+            File.WriteAllBytes(Path.Combine(standard, "unlisted.png"), [5]);
             File.WriteAllText(Path.Combine(standard, "textures.json"), """{"oak.png":{"interior":true,"exterior":false,"unit":"mm"}}""");
             using var palette = new Palette();
-            Assert.Equal("AQI=", palette.Last("onAvailableTexturesModified").GetProperty("standard").GetProperty("oak.png").GetProperty("base64").GetString());
+            var standardTextures = palette.Last("onAvailableTexturesModified").GetProperty("standard");
+            Assert.Equal("AQI=", standardTextures.GetProperty("oak.png").GetProperty("base64").GetString());
+            Assert.Equal("", standardTextures.GetProperty("unlisted.png").GetProperty("metadata").GetProperty("unit").GetString());
 
             palette.Revit.Post("""{"addTexture":{"a.png":{"metadata":{"interior":true,"exterior":false,"unit":"in"},"base64":"AwQ="}}}""");
 
