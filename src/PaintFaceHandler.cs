@@ -11,27 +11,27 @@ namespace CyreTo
     /// </summary>
     public class PaintFaceHandler : IExternalEventHandler
     {
-        private Autodesk.Revit.DB.Reference? fRep;
+        private Autodesk.Revit.DB.Reference? faceReference;
         private Autodesk.Revit.DB.Face? face;
         private ElementId? materialId;
 
-        public void Constructor(Autodesk.Revit.DB.Reference _fRep, Autodesk.Revit.DB.Face _face, ElementId _materialId)
+        public void Constructor(Autodesk.Revit.DB.Reference _faceReference, Autodesk.Revit.DB.Face _face, ElementId _materialId)
         {
-            this.fRep = _fRep;
+            this.faceReference = _faceReference;
             this.face = _face;
             this.materialId = _materialId;
         }
 
         public void Execute(UIApplication app)
         {
-            if (fRep == null || face == null || materialId == null) return;
+            if (faceReference == null || face == null || materialId == null) return;
             Document doc = app.ActiveUIDocument.Document;
             using (Transaction trans = new Transaction(doc, "Paint Surface"))
             {
                 trans.Start();
                 // Paint needs the owning element id plus the face, so the reference and face must
                 // come from the same pick.
-                doc.Paint(fRep.ElementId, face, materialId);
+                doc.Paint(faceReference.ElementId, face, materialId);
                 trans.Commit();
             }
         }

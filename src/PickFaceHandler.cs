@@ -5,7 +5,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Web.WebView2.WinForms;
-using System.Threading.Tasks;
 
 namespace CyreTo
 {
@@ -32,17 +31,17 @@ namespace CyreTo
                 var selection = app.ActiveUIDocument.Selection;
                 // PickObject throws when the user cancels, which lands in the catch and clears
                 // painting mode.
-                Autodesk.Revit.DB.Reference fRep = selection.PickObject(ObjectType.Face);
-                if (fRep == null)
+                Autodesk.Revit.DB.Reference faceReference = selection.PickObject(ObjectType.Face);
+                if (faceReference == null)
                 {
                     onIsPaintingChanged.Invoke(false);
                     return;
                 }
                 // A stable representation is a string, so the face can round-trip through the page
                 // and be resolved later.
-                string faceJson = fRep.ConvertToStableRepresentation(doc);
+                string faceRepresentation = faceReference.ConvertToStableRepresentation(doc);
                 // The string is JSON-serialised so quotes inside it cannot break the script call.
-                Task result2 = webView.CoreWebView2.ExecuteScriptAsync($"ValdalorEvents.onFaceRepresentationSelected({JsonSerializer.Serialize(faceJson)})");
+                webView.CoreWebView2.ExecuteScriptAsync($"ValdalorEvents.onFaceRepresentationSelected({JsonSerializer.Serialize(faceRepresentation)})");
             }
             catch (Exception)
             {
