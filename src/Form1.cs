@@ -196,15 +196,15 @@ namespace CyreTo
             var appearanceAssetElement = Doc.GetElement(material.AppearanceAssetId) as AppearanceAssetElement;
 
             // Get the UnifiedBitmap asset connected to the material
-            if (appearanceAssetElement?.GetRenderingAsset()?.FindByName("generic_bump_map") is not AssetPropertyDoubleArray4d matDiffuse
-                || matDiffuse.GetSingleConnectedAsset()?.FindByName(UnifiedBitmap.UnifiedbitmapBitmap)
-                is not AssetPropertyString unifiedBitmapSchemaAsset
-                || string.IsNullOrEmpty(unifiedBitmapSchemaAsset.Value))
+            if (appearanceAssetElement?.GetRenderingAsset()?.FindByName("generic_bump_map") is not AssetPropertyDoubleArray4d bumpMap
+                || bumpMap.GetSingleConnectedAsset()?.FindByName(UnifiedBitmap.UnifiedbitmapBitmap)
+                is not AssetPropertyString bitmapProperty
+                || string.IsNullOrEmpty(bitmapProperty.Value))
             {
                 return null;
             }
 
-            var imagePath = unifiedBitmapSchemaAsset.Value;
+            var imagePath = bitmapProperty.Value;
             var imageFilename = Path.GetFileName(imagePath);
             // Whether the texture is user-supplied is decided only by the bitmap path's prefix.
             var isInUserDirectory = imagePath.StartsWith(Helpers.UserTexturesPath);
