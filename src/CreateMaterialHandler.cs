@@ -50,7 +50,7 @@ namespace CyreTo
                         while (new FilteredElementCollector(doc).OfClass(typeof(Material)).Any(m => m.Name == name)) name = $"{baseName} ({++dupeCount + 1})";
                         // The asset is looked up by the final name, so a renamed duplicate gets
                         // its own asset rather than reusing the first one's.
-                        AppearanceAssetElement assetElement = CreateOrGetAppearanceAsset(app.ActiveUIDocument.Document, name, data);
+                        AppearanceAssetElement assetElement = CreateOrGetAppearanceAsset(doc, name, data);
                         Material material = (Material)doc.GetElement(Material.Create(doc, name));
                         material.AppearanceAssetId = assetElement.Id;
                         material.Color = new Autodesk.Revit.DB.Color((byte)color.Red, (byte)color.Green, (byte)color.Blue);

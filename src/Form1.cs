@@ -112,7 +112,7 @@ namespace CyreTo
         static extern bool SetForegroundWindow(IntPtr hWnd);
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        static extern bool keybd_event(byte bVk, byte bScan, int dFlags, int dwExtraInfo);
+        static extern bool keybd_event(byte bVk, byte bScan, int dwFlags, int dwExtraInfo);
 
         bool isPainting = false;
 
@@ -154,7 +154,7 @@ namespace CyreTo
                         {
                             Id = material.Id.ToString(),
                             Name = material.Name,
-                            Color = new Color() { Red = (int)material.Color.Red, Green = (int)material.Color.Green, Blue = (int)material.Color.Blue },
+                            Color = new Color() { Red = material.Color.Red, Green = material.Color.Green, Blue = material.Color.Blue },
                             Path = material.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION).AsValueString(),
                             Product = new Product() { Ambient = 86, Diffuse = 81, Shine = 2800, Specular = 9 },
                             Texture = ExtractTextureFromMaterial(material)
@@ -399,8 +399,7 @@ namespace CyreTo
             Margin = new WinFormsLib.Padding(2, 1, 2, 1);
             Name = "Form1";
             Text = "Valdalor Colour Palette";
-            string myExecutingAssembly = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            Icon = new System.Drawing.Icon(myExecutingAssembly + "..\\..\\valdalor.ico");
+            Icon = new System.Drawing.Icon(System.Reflection.Assembly.GetExecutingAssembly().Location + "..\\..\\valdalor.ico");
             ((System.ComponentModel.ISupportInitialize)webView).EndInit();
             ResumeLayout(false);
         }
